@@ -3,7 +3,7 @@ using System.Text;
 
 namespace BrinoRex.AccessControl;
 
-public sealed class AccessControlService
+public sealed partial class AccessControlService : IAccessControlService, IExternalIdentityService
 {
     private IAccessControlStore _store;
 
@@ -86,8 +86,9 @@ public sealed class AccessControlService
         }
 
         // An allowed request is audited only when its risk is High or above and its action is
-        // Create or above. This relies on the order of the enum values.
-        if (decision.Risk >= AccessRiskLevel.High && decision.Request.Action >= AccessAction.Create)
+        // Write or above, Write being the first action that changes data. This relies on the
+        // order of the enum values.
+        if (decision.Risk >= AccessDecisionRisk.High && decision.Request.Action >= AccessAction.Write)
         {
             await AppendAuditAsync(
                 AccessAuditEventKind.HighRiskActionAuthorized,
@@ -130,7 +131,7 @@ public sealed class AccessControlService
             };
             await _store.UpsertExternalIdentityAsync(nextIdentity, cancellationToken).ConfigureAwait(false);
 
-            return new ExternalIdentityResolution(existingUser, CreatedUser: false, CreatedIdentity: false, await GetEffectiveRoleBindingsAsync(existingUser.Id, cancellationToken).ConfigureAwait(false));
+            return new ExternalIdentityResolution(existingUser, Created: false, LinkedIdentity: false, await GetEffectiveRoleBindingsAsync(existingUser.Id, cancellationToken).ConfigureAwait(false));
         }
 
         ConsoleUser? user = null;
@@ -149,7 +150,7 @@ public sealed class AccessControlService
             // auto-provisioning is enabled.
             if (!options.AutoProvisionExternalUsers)
             {
-                throw new InvalidOperationException("External user is not invited and auto-provisioning is disabled.");
+                throw new AccessControlUnauthorizedException("External user is not invited and auto-provisioning is disabled.");
             }
 
             user = CreateUserFromExternalLogin(login, email, AccessControlUserStatus.Active, now);
@@ -186,7 +187,7 @@ public sealed class AccessControlService
         await _store.UpsertExternalIdentityAsync(identity, cancellationToken).ConfigureAwait(false);
         await AppendAuditAsync(AccessAuditEventKind.ExternalIdentityLinked, options.ActorUserId, user.Id, user.Id, providerId, cancellationToken).ConfigureAwait(false);
 
-        return new ExternalIdentityResolution(user, createdUser, CreatedIdentity: true, await GetEffectiveRoleBindingsAsync(user.Id, cancellationToken).ConfigureAwait(false));
+        return new ExternalIdentityResolution(user, createdUser, LinkedIdentity: true, await GetEffectiveRoleBindingsAsync(user.Id, cancellationToken).ConfigureAwait(false));
     }
 
     public async Task<CreateInvitationResult> CreateInvitationAsync(CreateInvitationRequest request, CancellationToken cancellationToken)
@@ -197,7 +198,7 @@ public sealed class AccessControlService
         // still hold at least one distinct role.
         if (roleGrants.Count == 0)
         {
-            throw new InvalidOperationException("Invitation must grant at least one role.");
+            throw new AccessControlConfigurationException("Invitation must grant at least one role.");
         }
 
         var now = DateTimeOffset.UtcNow;
@@ -211,7 +212,10 @@ public sealed class AccessControlService
             NormalizeResourceGrants(request.ResourceGrants ?? Array.Empty<InvitationResourceGrant>()),
             now,
             now.Add(NormalizeTtl(request.Ttl)),
-            request.CreatedByUserId);
+            request.CreatedByUserId,
+            AcceptedAt: null,
+            AcceptedByUserId: null,
+            RevokedAt: null);
 
         await _store.InsertInvitationAsync(invitation, cancellationToken).ConfigureAwait(false);
         await AppendAuditAsync(AccessAuditEventKind.InvitationCreated, request.CreatedByUserId, null, invitation.Id, email, cancellationToken).ConfigureAwait(false);
@@ -226,10 +230,10 @@ public sealed class AccessControlService
         // Invitations are looked up by token hash, so a wrong or altered token is reported as not
         // found.
         var invitation = await _store.GetInvitationByTokenSha256Async(HashToken(request.Token), cancellationToken).ConfigureAwait(false)
-            ?? throw new InvalidOperationException("Invitation was not found.");
+            ?? throw new AccessControlNotFoundException("Invitation was not found.");
         if (invitation.Status != AccessInvitationStatus.Pending)
         {
-            throw new InvalidOperationException("Invitation is not pending.");
+            throw new AccessControlConfigurationException("Invitation is not pending.");
         }
 
         var now = DateTimeOffset.UtcNow;
@@ -238,7 +242,7 @@ public sealed class AccessControlService
         if (invitation.ExpiresAt <= now)
         {
             await _store.UpdateInvitationAsync(invitation with { Status = AccessInvitationStatus.Expired }, cancellationToken).ConfigureAwait(false);
-            throw new InvalidOperationException("Invitation has expired.");
+            throw new AccessControlConfigurationException("Invitation has expired.");
         }
 
         // Acceptance requires a login e-mail that matches the invited address, ignoring case. The
@@ -304,6 +308,18 @@ public sealed class AccessControlService
             bindings.Add(binding);
         }
 
+        // Resource grants give their role at the resource scope, also created by the inviter.
+        foreach (var grant in invitation.ResourceGrants)
+        {
+            bindings.Add(await GrantRoleAsync(new GrantRoleRequest(
+                AccessControlPrincipalType.User,
+                user.Id,
+                grant.RoleKey,
+                AccessControlScopeType.Resource,
+                new AccessResourceRef(grant.ResourceType, grant.ResourceId).ScopeKey,
+                invitation.CreatedByUserId), cancellationToken).ConfigureAwait(false));
+        }
+
         // The invitation is marked Accepted only after the user, the identity link and the
         // bindings are written. If any earlier step fails, the invitation stays Pending.
         var accepted = invitation with
@@ -364,7 +380,7 @@ public sealed class AccessControlService
     public async Task<ConsoleUser> UpdateUserAsync(string userId, UpdateUserRequest request, CancellationToken cancellationToken)
     {
         var user = await _store.GetUserByIdAsync(userId, cancellationToken).ConfigureAwait(false)
-            ?? throw new InvalidOperationException("User was not found.");
+            ?? throw new AccessControlNotFoundException("User was not found.");
         var updated = user with
         {
             DisplayName = string.IsNullOrWhiteSpace(request.DisplayName) ? user.Email : request.DisplayName.Trim(),
@@ -580,7 +596,7 @@ public sealed class AccessControlService
         // The target user is set only when the principal is a user. For a group principal it stays
         // null, and the binding id identifies what changed.
         await AppendAuditAsync(
-            request.Effect == AccessBindingEffect.Deny ? AccessAuditEventKind.PermissionDenyGranted : AccessAuditEventKind.RoleGranted,
+            request.Effect == AccessBindingEffect.Deny ? AccessAuditEventKind.RoleDenied : AccessAuditEventKind.RoleGranted,
             request.CreatedByUserId,
             request.PrincipalType == AccessControlPrincipalType.User ? binding.PrincipalId : null,
             binding.Id,
@@ -601,7 +617,7 @@ public sealed class AccessControlService
     public async Task<AccessInvitation> RevokeInvitationAsync(string invitationId, string actorUserId, CancellationToken cancellationToken)
     {
         var invitation = await _store.GetInvitationByIdAsync(invitationId, cancellationToken).ConfigureAwait(false)
-            ?? throw new InvalidOperationException("Invitation was not found.");
+            ?? throw new AccessControlNotFoundException("Invitation was not found.");
         // Revoking an invitation that is already revoked returns it unchanged without a new audit
         // event. Accepted or Expired invitations cannot be revoked.
         if (invitation.Status == AccessInvitationStatus.Revoked)
@@ -611,7 +627,7 @@ public sealed class AccessControlService
 
         if (invitation.Status != AccessInvitationStatus.Pending)
         {
-            throw new InvalidOperationException("Only pending invitations can be revoked.");
+            throw new AccessControlConflictException("Only pending invitations can be revoked.");
         }
 
         var revoked = invitation with

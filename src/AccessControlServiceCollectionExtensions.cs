@@ -42,6 +42,8 @@ public static class AccessControlServiceCollectionExtensions
         services.TryAddEnumerable(ServiceDescriptor.Singleton<IAccessFeatureProvider, BuiltinAccessFeatureProvider>());
         services.TryAddScoped<AccessFeatureCatalog>();
         services.TryAddScoped<AccessControlService>();
+        services.TryAddScoped<IAccessControlService>(provider => provider.GetRequiredService<AccessControlService>());
+        services.TryAddScoped<IExternalIdentityService>(provider => provider.GetRequiredService<AccessControlService>());
         services.TryAddScoped<IAccessDecisionService, AccessDecisionService>();
 
         return services;

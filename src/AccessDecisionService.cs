@@ -63,7 +63,7 @@ public sealed class AccessDecisionService : IAccessDecisionService
             return Denied(normalizedRequest, "No matching permission grant was found.");
         }
 
-        return new AccessDecision(true, normalizedRequest, allowEvidence, risk: decisionRisk);
+        return new AccessDecision(true, normalizedRequest, allowEvidence, DenialReason: null, Risk: decisionRisk);
     }
 
     public async Task<IReadOnlyList<EffectivePermission>> GetEffectivePermissionsAsync(
@@ -72,7 +72,7 @@ public sealed class AccessDecisionService : IAccessDecisionService
     {
         // Only user principals have effective permissions here; group principals return an empty
         // list.
-        if (principal.Type != AccessPrincipalType.User)
+        if (principal.Type != AccessControlPrincipalType.User)
         {
             return [];
         }

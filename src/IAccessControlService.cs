@@ -151,7 +151,7 @@ public interface IAccessControlService
     /// <returns>The created invitation and plaintext token.</returns>
     /// <exception cref="AccessControlUnauthorizedException">When the session cannot manage access control.</exception>
     /// <exception cref="AccessControlConfigurationException">When the caller cannot grant the requested scopes.</exception>
-    Task<ConsoleInvitationCreateResult> CreateInvitationAsync(
+    Task<CreateInvitationResult> CreateInvitationAsync(
         ConsoleSession session,
         CreateInvitationRequest request,
         CancellationToken cancellationToken = default);
@@ -163,7 +163,7 @@ public interface IAccessControlService
     /// <param name="cancellationToken">A token used to stop the operation.</param>
     /// <returns>Console invitations.</returns>
     /// <exception cref="AccessControlUnauthorizedException">When the session cannot manage access control.</exception>
-    IAsyncEnumerable<ConsoleInvitation> ListInvitationsAsync(
+    IAsyncEnumerable<AccessInvitation> ListInvitationsAsync(
         ConsoleSession session,
         CancellationToken cancellationToken = default);
 
@@ -177,7 +177,7 @@ public interface IAccessControlService
     /// <exception cref="AccessControlNotFoundException">When the invitation does not exist.</exception>
     /// <exception cref="AccessControlUnauthorizedException">When the session cannot manage access control.</exception>
     /// <exception cref="AccessControlConflictException">When the invitation is already accepted.</exception>
-    Task<ConsoleInvitation> RevokeInvitationAsync(
+    Task<AccessInvitation> RevokeInvitationAsync(
         ConsoleSession session,
         string invitationId,
         CancellationToken cancellationToken = default);
@@ -190,7 +190,7 @@ public interface IAccessControlService
     /// <returns>The accepted invitation result.</returns>
     /// <exception cref="AccessControlNotFoundException">When the token does not match an invitation.</exception>
     /// <exception cref="AccessControlConfigurationException">When the invitation is expired, revoked, or already accepted.</exception>
-    Task<InvitationAcceptanceResult> AcceptInvitationAsync(
+    Task<AcceptInvitationResult> AcceptInvitationAsync(
         AcceptInvitationRequest request,
         CancellationToken cancellationToken = default);
 

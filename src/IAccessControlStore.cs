@@ -14,6 +14,11 @@ public interface IAccessControlStore
     public Task<ConsoleUser> GetUserByEmailAsync(string email, CancellationToken cancellationToken);
     public Task<IReadOnlyList<ConsoleUser>> ListUsersAsync(CancellationToken cancellationToken);
     public Task UpsertUserAsync(ConsoleUser user, CancellationToken cancellationToken);
+    /// <summary>
+    /// Holds only a salted password hash per user id, never the password; null when none is set.
+    /// </summary>
+    public Task<string?> GetPasswordHashAsync(string userId, CancellationToken cancellationToken);
+    public Task SetPasswordHashAsync(string userId, string passwordHash, CancellationToken cancellationToken);
 
     /// <summary>
     /// Looks up a linked sign-in by the provider, issuer and subject together, so the same subject

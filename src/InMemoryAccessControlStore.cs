@@ -24,6 +24,7 @@ public sealed class InMemoryAccessControlStore : IAccessControlStore
     private readonly Dictionary<string, AccessInvitation> _invitationsById = new(StringComparer.Ordinal);
     private readonly Dictionary<string, string> _invitationIdsByTokenHash = new(StringComparer.Ordinal);
     private readonly List<AccessAuditEvent> _auditEvents = [];
+    private readonly Dictionary<string, string> _passwordHashes = new(StringComparer.Ordinal);
 
     public Task<ConsoleUser?> GetUserByIdAsync(string userId, CancellationToken cancellationToken)
     {
@@ -47,6 +48,17 @@ public sealed class InMemoryAccessControlStore : IAccessControlStore
     public Task UpsertUserAsync(ConsoleUser user, CancellationToken cancellationToken)
     {
         lock (_gate) _users[user.Id] = user;
+        return Task.CompletedTask;
+    }
+
+    public Task<string?> GetPasswordHashAsync(string userId, CancellationToken cancellationToken)
+    {
+        lock (_gate) return Task.FromResult(_passwordHashes.GetValueOrDefault(userId));
+    }
+
+    public Task SetPasswordHashAsync(string userId, string passwordHash, CancellationToken cancellationToken)
+    {
+        lock (_gate) _passwordHashes[userId] = passwordHash;
         return Task.CompletedTask;
     }
 

@@ -79,6 +79,25 @@ public sealed class JsonFileAccessControlStore : IAccessControlStore
         return Task.CompletedTask;
     }
 
+    public Task<string?> GetPasswordHashAsync(string userId, CancellationToken cancellationToken)
+    {
+        lock (_gate)
+        {
+            return Task.FromResult(_state.PasswordHashes.GetValueOrDefault(userId));
+        }
+    }
+
+    public Task SetPasswordHashAsync(string userId, string passwordHash, CancellationToken cancellationToken)
+    {
+        lock (_gate)
+        {
+            _state.PasswordHashes[userId] = passwordHash;
+            Save();
+        }
+
+        return Task.CompletedTask;
+    }
+
     public Task<ExternalIdentityLink?> GetExternalIdentityAsync(string providerId, string issuer, string subject, CancellationToken cancellationToken)
     {
         // Provider id is compared case-insensitively after trimming, while issuer and subject keep
@@ -479,5 +498,7 @@ public sealed class JsonFileAccessControlStore : IAccessControlStore
         public List<AccessInvitation> Invitations { get; set; } = [];
 
         public List<AccessAuditEvent> AuditEvents { get; set; } = [];
+
+        public Dictionary<string, string> PasswordHashes { get; set; } = new(StringComparer.Ordinal);
     }
 }

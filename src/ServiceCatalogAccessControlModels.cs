@@ -35,7 +35,7 @@ public sealed record CreateConsoleUserRequest(
     string? IdentitySubject = null,
     string? Email = null,
     string? DisplayName = null,
-    string InitialRoleKey = BuiltInConsoleRoleKeys.Viewer,
+    string InitialRoleKey = AccessControlRoles.ConsoleViewer,
     string? ActorUserId = null,
     string? ActorUsername = null);
 
@@ -62,7 +62,7 @@ public sealed record UpdateConsoleUserRequest(
 /// <param name="ActorUserId">Actor user id for future audit integrations.</param>
 public sealed record SetConsoleUserStatusRequest(
     string UserId,
-    ConsoleUserStatus Status,
+    AccessControlUserStatus Status,
     string? ActorUserId = null);
 
 /// <summary>
