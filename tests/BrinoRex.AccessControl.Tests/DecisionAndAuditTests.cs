@@ -129,15 +129,15 @@ public sealed class DecisionAndAuditTests
     public async Task RecordAccessDecisionAuditsDenialsAndHighRiskChangesOnly()
     {
         using var host = await TestHost.SeededAsync();
-        var user = await host.RegisterAsync("audit@example.com", AccessControlRoles.ConsoleOperator);
+        var user = await host.RegisterAsync("audit@example.com", AccessControlRoles.ConsoleOwner);
         var before = (await host.Service.ListAuditEventsAsync(TestHost.None)).Count;
 
         foreach (var (feature, action) in new[]
                  {
-                     ("bss.orders", AccessAction.Write),
-                     ("infrastructure.terminal", AccessAction.Execute),
+                     ("bss", AccessAction.Owner),
+                     ("infrastructure.servers", AccessAction.Write),
                      ("infrastructure.servers", AccessAction.Read),
-                     ("admin.console", AccessAction.Read)
+                     ("admin.console", AccessAction.Manage)
                  })
         {
             await host.Service.RecordAccessDecisionAsync(await host.DecideAsync(user, feature, action), "actor", TestHost.None);
@@ -145,8 +145,8 @@ public sealed class DecisionAndAuditTests
 
         var events = (await host.Service.ListAuditEventsAsync(TestHost.None)).Skip(before).ToArray();
         Assert.Equal(2, events.Length);
-        Assert.Equal((AccessAuditEventKind.AccessDecisionDenied, "No matching permission grant was found.", "bss.orders"), (events[0].Kind, events[0].Summary, events[0].TargetId));
-        Assert.Equal((AccessAuditEventKind.HighRiskActionAuthorized, "infrastructure.terminal.Execute authorized with Critical risk.", user.Id, "actor"),
+        Assert.Equal((AccessAuditEventKind.AccessDecisionDenied, "No matching permission grant was found.", "bss"), (events[0].Kind, events[0].Summary, events[0].TargetId));
+        Assert.Equal((AccessAuditEventKind.HighRiskActionAuthorized, "infrastructure.servers.Write authorized with High risk.", user.Id, "actor"),
             (events[1].Kind, events[1].Summary, events[1].TargetUserId, events[1].ActorUserId));
     }
 }
