@@ -282,7 +282,7 @@ public sealed class AccessDecisionService : IAccessDecisionService
                     || request.FeatureKey.StartsWith($"{bindingScopeKey}.", StringComparison.OrdinalIgnoreCase)),
             AccessControlScopeType.Resource => request.Resource is not null
                 && string.Equals(bindingScopeKey, request.Resource.ScopeKey, StringComparison.OrdinalIgnoreCase),
-            AccessControlScopeType.Tenant => string.Equals(
+            AccessControlScopeType.Tenant => bindingScopeKey is not null && string.Equals(
                 bindingScopeKey,
                 request.TenantKey,
                 StringComparison.OrdinalIgnoreCase),

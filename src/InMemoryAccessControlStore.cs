@@ -234,9 +234,15 @@ public sealed class InMemoryAccessControlStore : IAccessControlStore
     {
         lock (_gate)
         {
+            // When the token hash changes, the old hash entry is removed, so the old token no
+            // longer finds the invitation.
+            if (_invitationsById.TryGetValue(invitation.Id, out var previous)
+                && !string.Equals(previous.TokenSha256, invitation.TokenSha256, StringComparison.Ordinal))
+            {
+                _invitationIdsByTokenHash.Remove(previous.TokenSha256);
+            }
+
             _invitationsById[invitation.Id] = invitation;
-            // When the token hash changes, the old hash entry stays and still points to this id,
-            // so lookups by the old hash keep finding the invitation.
             _invitationIdsByTokenHash[invitation.TokenSha256] = invitation.Id;
         }
         return Task.CompletedTask;

@@ -64,6 +64,7 @@ public sealed class DecisionAndAuditTests
     [InlineData(AccessControlScopeType.Resource, "order:a1", null, null, null, false)]
     [InlineData(AccessControlScopeType.Tenant, "acme", null, null, "ACME", true)]
     [InlineData(AccessControlScopeType.Tenant, "acme", null, null, null, false)]
+    [InlineData(AccessControlScopeType.Tenant, " ", null, null, null, false)]
     public async Task BindingScopeMustCoverTheRequest(AccessControlScopeType scopeType, string scopeKey, string? appKey, string? resourceId, string? tenantKey, bool allowed)
     {
         using var host = await TestHost.SeededAsync();

@@ -100,6 +100,19 @@ public sealed class InvitationAndExternalSignInTests
     }
 
     [Fact]
+    public async Task UpdatingTheTokenHashRetiresTheOldToken()
+    {
+        using var host = await TestHost.SeededAsync();
+        var created = await host.Service.CreateInvitationAsync(Invite("r@example.com"), TestHost.None);
+        var oldHash = created.Invitation.TokenSha256;
+
+        await host.Store.UpdateInvitationAsync(created.Invitation with { TokenSha256 = "rotated" }, TestHost.None);
+
+        Assert.Null(await host.Store.GetInvitationByTokenSha256Async(oldHash, TestHost.None));
+        Assert.Equal(created.Invitation.Id, (await host.Store.GetInvitationByTokenSha256Async("rotated", TestHost.None)).Id);
+    }
+
+    [Fact]
     public async Task ExternalSignInProvisionsThenKnowsTheLink()
     {
         using var host = await TestHost.SeededAsync();
