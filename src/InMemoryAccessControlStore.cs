@@ -234,10 +234,9 @@ public sealed class InMemoryAccessControlStore : IAccessControlStore
     {
         lock (_gate)
         {
-            // When the token hash changes, the old hash entry is removed, so the old token no
-            // longer finds the invitation.
-            if (_invitationsById.TryGetValue(invitation.Id, out var previous)
-                && !string.Equals(previous.TokenSha256, invitation.TokenSha256, StringComparison.Ordinal))
+            // The previous hash entry is removed before the current one is set, so when the token
+            // hash changes the old token no longer finds the invitation.
+            if (_invitationsById.TryGetValue(invitation.Id, out var previous))
             {
                 _invitationIdsByTokenHash.Remove(previous.TokenSha256);
             }
